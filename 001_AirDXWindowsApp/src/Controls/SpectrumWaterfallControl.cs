@@ -4,6 +4,7 @@ using System.Windows.Media;
 using System.Windows.Media.Imaging;
 using AirDX.Windows.App.ViewModels;
 using AirDX.Windows.Core.Model;
+using AirDX.Windows.Core.Platform;
 
 namespace AirDX.Windows.App.Controls;
 

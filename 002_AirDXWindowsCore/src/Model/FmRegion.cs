@@ -8,4 +8,5 @@ public enum FmRegion
     /// </summary>
     Americas,
     Europe,
+    Global,
 }

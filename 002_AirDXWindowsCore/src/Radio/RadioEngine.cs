@@ -2,6 +2,7 @@ using System.Threading.Channels;
 using AirDX.Windows.Core.Dsp;
 using AirDX.Windows.Core.Model;
 using AirDX.Windows.Core.Network;
+using AirDX.Windows.Core.Platform;
 using NetClient = AirDX.Windows.Core.Network.SpyServerClient;
 
 namespace AirDX.Windows.Core.Radio;
