@@ -231,9 +231,9 @@ public sealed class RadioEngine : IDisposable
             GainIndex  = (int)sync.Gain
         });
 
-        // Primeira resposta de sync apos conectar: liga o audio e entra na
-        // frequencia desejada informada no Connect.
-        if (_autoListenPending)
+        // Primeiro sync recebido ja ONLINE apos conectar (os do handshake e das configuracoes
+        // chegam ainda em CONECTANDO): liga o audio e entra na frequencia desejada do Connect.
+        if (_autoListenPending && State.ConnectionStatus == ConnectionStatus.Online)
         {
             // Cleared before tuning so that later syncs, which arrive repeatedly, do not retune
             // and restart audio again.
@@ -266,8 +266,8 @@ public sealed class RadioEngine : IDisposable
         }
 
         Interlocked.Exchange(ref _desiredFreqHz, desiredHz);
-        // Set before connecting so the first sync after ConnectAsync triggers the tune and audio
-        // start.
+        // Set before connecting so the first sync received once Online triggers the tune and
+        // audio start.
         _autoListenPending = true;   // sync handler aplica a frequencia desejada e liga o audio
 
         UpdateState(x => x with { ConnectionStatus = ConnectionStatus.Connecting });
