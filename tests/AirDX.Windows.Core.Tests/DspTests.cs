@@ -38,7 +38,7 @@ public class DspTests
     }
 
     // Frequência pelas passagens por zero, depois do transitório inicial.
-    private static double Pitch(short[] pcm, int rate)
+    internal static double Pitch(short[] pcm, int rate)
     {
         var start = pcm.Length / 5;
         int first = -1, last = -1, crossings = 0;
