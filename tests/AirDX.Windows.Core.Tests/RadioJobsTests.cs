@@ -74,7 +74,9 @@ public sealed class RadioJobsTests : IDisposable
     public void ConnectTunesTheStationAndDecodesItsRds()
     {
         ConnectAndListen();
-        Assert.Equal("RTL-SDR", State.DeviceInfo!.DeviceName);
+        var device = State.DeviceInfo!;
+        Assert.Equal("RTL-SDR · 2.4 MSPS · 24–1766 MHz",
+            $"{device.DeviceName} · {device.SampleRateText} · {device.FrequencyRangeText}".Replace(',', '.'));
         Assert.Equal(3, State.DecimationStage);   // 200 kHz
         Assert.InRange(TonePitch(), 990, 1010);
         WaitForStation(0xC201, "AIRDX FM");
