@@ -18,6 +18,7 @@ namespace NAudio.Wave
     public sealed class WasapiOut : IDisposable
     {
         private readonly int _latencyMs;
+        private readonly object _wavLock = new();
         private IWaveProvider? _source;
         private WaveFileWriter? _wav;
         private Thread? _thread;
@@ -57,7 +58,7 @@ namespace NAudio.Wave
                 {
                     var n = source.Read(buffer, 0, (int)Math.Min(due, buffer.Length));
                     if (n <= 0) break;
-                    lock (this) _wav?.Write(buffer, 0, n);
+                    lock (_wavLock) _wav?.Write(buffer, 0, n);
                     consumed += n;
                     due -= n;
                 }
@@ -74,7 +75,7 @@ namespace NAudio.Wave
         public void Dispose()
         {
             Stop();
-            lock (this)
+            lock (_wavLock)
             {
                 _wav?.Dispose();
                 _wav = null;

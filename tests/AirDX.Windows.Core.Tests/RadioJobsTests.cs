@@ -86,6 +86,32 @@ public sealed class RadioJobsTests : IDisposable
     }
 
     [Fact]
+    public void AudioToggleVolumeDeemphasisAndSpectrumBars()
+    {
+        ConnectAndListen();
+        float[]? bands = null;
+        _engine.AudioSpectrumSampled += b => bands = b;
+        WaitFor(() => bands is { } b && b.Max() > 0);
+
+        _engine.SetVolume(0);
+        Thread.Sleep(200);
+        var loudest = 0;
+        _engine.PcmTap = (p, _) => loudest = Math.Max(loudest, p.Max(x => Math.Abs((int)x)));
+        Thread.Sleep(300);
+        Assert.Equal(0, loudest);
+        _engine.SetVolume(0.8f);
+
+        _engine.ToggleAudio();
+        Assert.False(State.AudioEnabled);
+        Assert.True(Logged("Audio desligado"));
+        _engine.ToggleAudio();
+        Assert.True(State.AudioEnabled);
+        _engine.SetDeemphasis(50);
+        Assert.True(Logged("De-emphasis: 50us"));
+        Assert.InRange(TonePitch(), 990, 1010);
+    }
+
+    [Fact]
     public void EmptyHostAndUnreachableServerAreReported()
     {
         _engine.Connect(" ", _port);
@@ -114,14 +140,16 @@ public sealed class RadioJobsTests : IDisposable
     public void LockedServerRefusesTuningOutsideItsWindowAndGain()
     {
         using var locked = new RadioJobsTests(true);
-        locked.ConnectAndListen();
+        // 90 MHz fica fora da janela: a primeira sintonia vai para o centro do dispositivo.
+        locked._engine.Connect("127.0.0.1", locked._port, 90_000_000);
+        WaitFor(() => locked.State.AudioEnabled && locked.State.FrequencyHz == StandInServer.DeviceCenterHz);
         Assert.False(locked.State.CanControl);
         Assert.Equal("Janela: 98.8–101.2 MHz (centro travado)", locked.State.TuneRangeText.Replace(',', '.'));
         locked._engine.TuneToMhz(102.1);
         Assert.True(locked.Logged("Fora da janela do SDR"));
         locked._engine.SetGain(5);
         Assert.True(locked.Logged("Ganho controlado por outro usuario"));
-        Assert.Equal(100_900_000, locked.State.FrequencyHz);
+        Assert.Equal(StandInServer.DeviceCenterHz, locked.State.FrequencyHz);
     }
 
     [Fact]
