@@ -36,7 +36,11 @@ public sealed class StandInServer(bool locked = false) : IDisposable
                 catch { return; }
                 var session = new Session(tcp, locked);
                 lock (_sessions) _sessions.Add(session);
-                _ = Task.Run(session.RunAsync);
+                _ = Task.Run(async () =>
+                {
+                    await session.RunAsync();
+                    lock (_sessions) _sessions.Remove(session);
+                });
             }
         });
         return ((IPEndPoint)listener.LocalEndpoint).Port;
