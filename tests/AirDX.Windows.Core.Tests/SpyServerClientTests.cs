@@ -14,7 +14,7 @@ public class SpyServerClientTests
         return [.. header.Concat(words).SelectMany(BitConverter.GetBytes)];
     }
 
-    private static (TcpListener Listener, int Port) Listen()
+    internal static (TcpListener Listener, int Port) Listen()
     {
         var listener = new TcpListener(IPAddress.Loopback, 0);
         listener.Start();

@@ -1,5 +1,4 @@
 using System.Net;
-using System.Net.Sockets;
 using AirDX.Windows.Core.Radio;
 
 namespace AirDX.Windows.Core.Tests;
@@ -9,9 +8,7 @@ public class UpdateCheckerTests
     // Serve um único corpo num HttpListener em 127.0.0.1 e devolve a URL.
     private static string Serve(string body, out HttpListener listener)
     {
-        var probe = new TcpListener(IPAddress.Loopback, 0);
-        probe.Start();
-        var port = ((IPEndPoint)probe.LocalEndpoint).Port;
+        var (probe, port) = SpyServerClientTests.Listen();
         probe.Stop();
         var url = $"http://127.0.0.1:{port}/";
         var l = new HttpListener();
