@@ -241,11 +241,21 @@ public sealed class RadioJobsTests : IDisposable
     public void LostLinkGivesUpAfterThreeTries()
     {
         ConnectAndListen();
+        _engine.SetBandwidth(1200);
+        WaitFor(() => State.DecimationStage == 1);
         _server.Dispose();
         WaitFor(() => State.ConnectionStatus == ConnectionStatus.Offline, 15);
         Assert.True(Logged("tentativa 3/3"));
         Assert.True(Logged("Conexao perdida: "));
         Assert.False(string.IsNullOrEmpty(State.StatusMessage));
+        Assert.False(State.AudioEnabled);
+
+        // Nova sessão: o áudio religa no estágio dela e o scope adota o centro do servidor.
+        _server = new StandInServer();
+        _server.Start(_port);
+        ConnectAndListen();
+        Assert.InRange(TonePitch(), 990, 1010);
+        LatestFrame(b => Math.Abs(State.FftCenterHz + ((double)Peak(b) / b.Length - 0.5) * State.FftSpanHz - 100_900_000) < 50_000);
     }
 
     [Fact]

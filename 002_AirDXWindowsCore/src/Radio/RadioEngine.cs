@@ -188,6 +188,9 @@ public sealed class RadioEngine : IDisposable
 
             case SpyServerEvent.ConnectionLost lost:
                 AppendLog($"Conexao perdida: {lost.Reason}");
+                // Sessao encerrada como no Disconnect: a proxima adota o centro do servidor e religa o audio.
+                _viewCenterHz = 0;
+                StopAudio();
                 UpdateState(x => x with { ConnectionStatus = ConnectionStatus.Offline, StatusMessage = lost.Reason });
                 break;
 
