@@ -9,6 +9,10 @@ public class CountryLookupTests
     [InlineData(-26.2, 28.0, "ZA", "South Africa")]
     [InlineData(-29.5, 28.25, "LS", "Lesotho")]   // buraco da África do Sul
     [InlineData(48.9, 2.35, "FR", "France")]
+    [InlineData(-16.5, -68.15, "BO", "Bolivia")]   // faixa do anel de Fiji
+    [InlineData(66.5, 25.7, "FI", "Finland")]      // faixa do anel da Rússia
+    [InlineData(68.97, 33.08, "RU", "Russia")]
+    [InlineData(40.71, -74.0, "US", "United States of America")]   // costa
     public void PointInsideACountryGivesItsCodeAndName(double lat, double lon, string iso, string name)
     {
         Assert.Equal((iso, name), CountryLookup.CountryAt(lat, lon));
@@ -20,6 +24,8 @@ public class CountryLookupTests
     {
         Assert.Null(CountryLookup.CountryAt(0, -30));
         Assert.Null(CountryLookup.CountryAt(0, 0));
+        Assert.Null(CountryLookup.CountryAt(-16.3, -30));
+        Assert.Null(CountryLookup.CountryAt(66, 0));
         Assert.Equal("", CountryLookup.FlagAndCountry(0, 0));
         Assert.Equal("", CountryLookup.FlagAndCountry(-40, -20));
     }
