@@ -259,6 +259,22 @@ public sealed class RadioJobsTests : IDisposable
     }
 
     [Fact]
+    public void ConnectWhileOnlineStartsTheNewSessionAfresh()
+    {
+        ConnectAndListen();
+        _engine.SetBandwidth(1200);
+        WaitFor(() => State.DecimationStage == 1);
+        _engine.PanViewBy(300_000);
+        WaitFor(() => State.FftCenterHz == 101_200_000);
+
+        // Outro Connect sem Desconectar: o áudio religa no estágio novo e o scope adota o centro do servidor.
+        ConnectAndListen();
+        WaitFor(() => State.DecimationStage == 3);
+        Assert.InRange(TonePitch(), 990, 1010);
+        LatestFrame(b => Math.Abs(State.FftCenterHz + ((double)Peak(b) / b.Length - 0.5) * State.FftSpanHz - 100_900_000) < 50_000);
+    }
+
+    [Fact]
     public void DisconnectStopsStreamsAndAudio()
     {
         ConnectAndListen();

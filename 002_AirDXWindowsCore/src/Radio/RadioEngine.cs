@@ -268,6 +268,10 @@ public sealed class RadioEngine : IDisposable
             return;
         }
 
+        // Sessao anterior encerrada como no Disconnect: a nova adota o centro do servidor e religa o audio.
+        _viewCenterHz = 0;
+        StopAudio();
+
         Interlocked.Exchange(ref _desiredFreqHz, desiredHz);
         // Set before connecting so the first sync received once Online triggers the tune and
         // audio start.
