@@ -71,13 +71,15 @@ public sealed class AudioEqualizerControl : FrameworkElement
         _decayTimer.Start();
 
         // Stops the timer on unload; otherwise it keeps ticking and keeps this control alive.
+        // Loaded starts it again when the control comes back (e.g. switching tabs).
         Unloaded += (_, _) => _decayTimer.Stop();
+        Loaded += (_, _) => _decayTimer.Start();
     }
 
     /// <summary>Chamado nos eventos de áudio: armazena valores para renderizar no próximo tick, sem invalidar imediatamente.</summary>
     public void PushLevels(float[] levels)
     {
-        // Extra or missing bands are ignored; bands not supplied keep their previous target.
+        // Extra or missing bands are ignored; bands not supplied get no new target and decay.
         for (var i = 0; i < _target.Length && i < levels.Length; i++)
             _target[i] = levels[i];
         // Não InvalidateVisual aqui — o timer de decaimento consome os valores.
@@ -92,6 +94,7 @@ public sealed class AudioEqualizerControl : FrameworkElement
         for (var i = 0; i < _display.Length; i++)
         {
             var t = _target[i];                                    // alvo (valor dos dados mais recentes)
+            _target[i] = 0f;                                       // consumido: sem dados novos a barra decai
             if (t > localMax) localMax = t;
 
             var cur = _display[i];
