@@ -453,6 +453,15 @@ public sealed class SpectrumWaterfallControl : FrameworkElement
         e.Handled = true;
     }
 
+    protected override void OnLostMouseCapture(MouseEventArgs e)
+    {
+        base.OnLostMouseCapture(e);
+        // Captura perdida (ex.: janela desativada): o botão solto não chega, então o gesto acaba aqui.
+        _isPanning = false;
+        _isTracking = false;
+        Cursor = Cursors.Cross;
+    }
+
     private void HandlePan(MouseEventArgs e)
     {
         var snap = _snapshot;
