@@ -109,4 +109,50 @@ public class DspTests
         Assert.Equal(Array.IndexOf(AudioSpectrumAnalyzer.BandFrequenciesHz, 1250), Array.IndexOf(bands, bands.Max()));
         Assert.All(AudioSpectrumAnalyzer.Analyze(pcm, 0, 48_000), v => Assert.Equal(0f, v));
     }
+
+    // Discriminador (rad/amostra a IqRate) com os grupos RDS dados: bifase diferencial a 1187.5 bit/s
+    // na subportadora de 57 kHz, 6 kHz de desvio.
+    private static float[] RdsDisc(IEnumerable<int[]> groups)
+    {
+        int[] offsets = [0x0FC, 0x198, 0x168, 0x1B4];
+        var symbols = new List<int>();
+        var level = 0;
+        foreach (var g in groups)
+            for (var b = 0; b < 4; b++)
+            {
+                var reg = g[b] << 10;
+                for (var i = 25; i >= 10; i--)
+                    if (((reg >> i) & 1) != 0) reg ^= 0b10110111001 << (i - 10);
+                var word = (g[b] << 10) | ((reg & 0x3FF) ^ offsets[b]);
+                for (var i = 25; i >= 0; i--) symbols.Add((level ^= (word >> i) & 1) == 1 ? 1 : -1);
+            }
+        var perBit = IqRate / 1187.5;
+        var disc = new float[(int)((symbols.Count - 1) * perBit)];
+        for (var n = 0; n < disc.Length; n++)
+        {
+            var t = n / perBit;
+            disc[n] = (float)(2 * Math.PI * 6000 / IqRate * symbols[(int)t] * Math.Sin(2 * Math.PI * t)
+                              * Math.Sin(2 * Math.PI * 57_000.0 * n / IqRate));
+        }
+        return disc;
+    }
+
+    // Grupos 2A de um RadioText (A/B fixo), segmento a segmento.
+    private static IEnumerable<int[]> RadioText(string text) =>
+        Enumerable.Range(0, text.Length / 4).Select(seg => new[] { 0xC201, 0x2000 | (10 << 5) | seg,
+            (text[seg * 4] << 8) | text[seg * 4 + 1], (text[seg * 4 + 2] << 8) | text[seg * 4 + 3] });
+
+    [Fact]
+    public void ShorterRadioTextEndsAtItsCarriageReturn()
+    {
+        var groups = Enumerable.Repeat(RadioText("Texto antigo bem mais comprido!!"), 3).SelectMany(g => g)
+            .Concat(Enumerable.Repeat(RadioText("Curto\r  "), 6).SelectMany(g => g));
+        var disc = RdsDisc(groups);
+        var rds = new RdsDecoder();
+        rds.Configure(IqRate);
+        var texts = new List<string>();
+        rds.OnUpdate += d => texts.Add(d.Rt);
+        for (var i = 0; i < disc.Length; i += 4096) rds.Process(disc[i..Math.Min(i + 4096, disc.Length)], Math.Min(4096, disc.Length - i));
+        Assert.Equal("Curto", texts[^1]);
+    }
 }

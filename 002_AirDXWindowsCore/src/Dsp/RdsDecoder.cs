@@ -479,8 +479,8 @@ public sealed class RdsDecoder
     /// <summary>Publica o estado atual.</summary>
     private void Publish() => OnUpdate?.Invoke(new RdsData(_pi, _ps, _rt, _pty));
 
-    /// <summary>Mantém caracteres ASCII imprimíveis; os demais viram espaço.</summary>
-    private static char RdsChar(int code) => (code < 0x20 || code > 0x7E) ? ' ' : (char)code;
+    /// <summary>Mantém caracteres ASCII imprimíveis e o <c>\r</c> de fim de texto; os demais viram espaço.</summary>
+    private static char RdsChar(int code) => code != '\r' && (code < 0x20 || code > 0x7E) ? ' ' : (char)code;
 
     /// <summary>Tabela de nomes de programa (PTY).</summary>
     public static readonly string[] PtyLabels =
