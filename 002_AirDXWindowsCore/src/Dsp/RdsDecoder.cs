@@ -289,6 +289,8 @@ public sealed class RdsDecoder
             if (_scoreOdd > _scoreEven * 2f + 1f)
             {
                 _halfParity = 0;
+                // The odd pairing becomes the one bits are taken on, so its score moves with it.
+                (_scoreEven, _scoreOdd) = (_scoreOdd, _scoreEven);
             }
             else
             {
