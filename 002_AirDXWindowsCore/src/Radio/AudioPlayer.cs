@@ -38,8 +38,8 @@ public sealed class AudioPlayer : IDisposable
         };
 
         var output = new WasapiOut(NAudio.CoreAudioApi.AudioClientShareMode.Shared, 100);
-        output.Init(_buffer);
-        output.Play();
+        try { output.Init(_buffer); output.Play(); }
+        catch { output.Dispose(); throw; }   // sem saída válida o dispositivo é liberado
         _output = output;
         IsPlaying = true;
     }
