@@ -81,9 +81,9 @@ public sealed class Antenna
     /// Fluxo de bits RDS da emissora: grupos 0A (PS, 4 segmentos) e 2A (RadioText até o \r),
     /// blocos de 16 bits + CRC com offset, codificação diferencial. Devolve o símbolo ±1 de cada bit.
     /// </summary>
-    private sealed class RdsBits
+    public sealed class RdsBits
     {
-        private const int OffsetA = 0x0FC, OffsetB = 0x198, OffsetC = 0x168, OffsetD = 0x1B4;
+        public const int OffsetA = 0x0FC, OffsetB = 0x198, OffsetC = 0x168, OffsetD = 0x1B4;
         private readonly List<int> _blocks = [];   // palavras de 26 bits em ordem
         private int _block, _bit = 25, _last;
 
@@ -108,7 +108,7 @@ public sealed class Antenna
         }
 
         // 16 bits de dados + resto de dados·x^10 por g(x)=x^10+x^8+x^7+x^5+x^4+x^3+1, XOR offset.
-        private static int Block(int data, int offset)
+        public static int Block(int data, int offset)
         {
             var reg = data << 10;
             for (var i = 25; i >= 10; i--)

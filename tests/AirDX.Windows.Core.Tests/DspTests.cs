@@ -1,5 +1,6 @@
 using AirDX.Windows.Core.Dsp;
 using AirDX.Windows.Core.Network;
+using AirDX.Windows.Stubs.SpyServer;
 
 namespace AirDX.Windows.Core.Tests;
 
@@ -114,16 +115,13 @@ public class DspTests
     // na subportadora de 57 kHz, 6 kHz de desvio.
     private static float[] RdsDisc(IEnumerable<int[]> groups)
     {
-        int[] offsets = [0x0FC, 0x198, 0x168, 0x1B4];
+        int[] offsets = [Antenna.RdsBits.OffsetA, Antenna.RdsBits.OffsetB, Antenna.RdsBits.OffsetC, Antenna.RdsBits.OffsetD];
         var symbols = new List<int>();
         var level = 0;
         foreach (var g in groups)
             for (var b = 0; b < 4; b++)
             {
-                var reg = g[b] << 10;
-                for (var i = 25; i >= 10; i--)
-                    if (((reg >> i) & 1) != 0) reg ^= 0b10110111001 << (i - 10);
-                var word = (g[b] << 10) | ((reg & 0x3FF) ^ offsets[b]);
+                var word = Antenna.RdsBits.Block(g[b], offsets[b]);
                 for (var i = 25; i >= 0; i--) symbols.Add((level ^= (word >> i) & 1) == 1 ? 1 : -1);
             }
         var perBit = IqRate / 1187.5;
