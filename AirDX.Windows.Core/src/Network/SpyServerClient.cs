@@ -14,7 +14,7 @@ namespace AirDX.Windows.Core.Network;
 /// </summary>
 public sealed class SpyServerClient : IIqSource
 {
-    private const int MaxReconnectAttempts = 3;
+    public const int MaxReconnectAttempts = 3;
     private static readonly TimeSpan HandshakeTimeout = TimeSpan.FromSeconds(5);
     private static readonly TimeSpan ReconnectPause = TimeSpan.FromSeconds(1);
 

@@ -3,7 +3,6 @@ using AirDX.Windows.Core.Dsp;
 using AirDX.Windows.Core.Model;
 using AirDX.Windows.Core.Network;
 using AirDX.Windows.Core.Platform;
-using NetClient = AirDX.Windows.Core.Network.SpyServerClient;
 
 namespace AirDX.Windows.Core.Radio;
 
@@ -38,7 +37,7 @@ public sealed class RadioEngine : IDisposable
 
     public RadioEngine(IIqSource? source = null)
     {
-        _client = source ?? new NetClient();
+        _client = source ?? new SpyServerClient();
         _demod.Rds.OnUpdate += d => UpdateState(s => s with { RdsPi = d.Pi, RdsPs = d.Ps, RdsRt = d.Rt, RdsPty = d.Pty });
         _client.OnEvent += HandleEvent;
         _ = Task.Run(() => ConsumeIqPacketsAsync(_lifetimeCts.Token));
@@ -195,7 +194,7 @@ public sealed class RadioEngine : IDisposable
                 break;
 
             case SpyServerEvent.Reconnecting reconnecting:
-                AppendLog($"Reconectando... tentativa {reconnecting.Attempt}/3");
+                AppendLog($"Reconectando... tentativa {reconnecting.Attempt}/{SpyServerClient.MaxReconnectAttempts}");
                 UpdateState(x => x with { ConnectionStatus = ConnectionStatus.Connecting });
                 break;
 
