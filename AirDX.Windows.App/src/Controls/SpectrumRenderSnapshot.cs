@@ -8,5 +8,5 @@ public sealed record SpectrumRenderSnapshot(
     long CenterHz,
     long SpanHz,
     long TunedHz,
-    int ChannelBwHz,
+    int ChannelBwKhz,
     FmRegion Region = FmRegion.Global);

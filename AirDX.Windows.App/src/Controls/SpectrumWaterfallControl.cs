@@ -42,7 +42,7 @@ public sealed class SpectrumWaterfallControl : FrameworkElement
     private const double HeadRoom = 0.92;
 
     // Layout cache.
-    private double _widthPx, _heightPx, _wfTopPx;
+    private double _widthPx, _heightPx, _specBotPx;
     private long _labelCenterHz;
     private long _labelSpanHz;
     private double _labelWidth;
@@ -112,8 +112,8 @@ public sealed class SpectrumWaterfallControl : FrameworkElement
         _widthPx = ActualWidth; _heightPx = ActualHeight;
         // The spectrum takes the top 40%, the frequency scale follows, and the waterfall fills the
         // rest. The bitmap is rebuilt at the new size, so waterfall history is lost on resize.
-        _wfTopPx = Math.Floor(_heightPx * 0.40);
-        int rows = Math.Max((int)(_heightPx - _wfTopPx - ScaleHeight), 1);
+        _specBotPx = Math.Floor(_heightPx * 0.40);
+        int rows = Math.Max((int)(_heightPx - _specBotPx - ScaleHeight), 1);
         int px = Math.Max((int)_widthPx, 1);
         _waterfallBmp = new WriteableBitmap(px, rows, 96, 96, PixelFormats.Bgra32, null);
         _waterfallPixels = new int[px * rows];
@@ -122,7 +122,7 @@ public sealed class SpectrumWaterfallControl : FrameworkElement
         _labelWidth = 0;
         // The gradient uses absolute coordinates matching the fill's 5%..97% range, so it must be
         // rebuilt whenever the spectrum height changes.
-        _fillBrush = BuildAmplitudeBrush(_wfTopPx * 0.05, _wfTopPx * 0.97);
+        _fillBrush = BuildAmplitudeBrush(_specBotPx * 0.05, _specBotPx * 0.97);
         InvalidateVisual();
     }
 
@@ -217,9 +217,9 @@ public sealed class SpectrumWaterfallControl : FrameworkElement
 
     protected override void OnRender(DrawingContext dc)
     {
-        var w = _widthPx; var h = _heightPx; var specBot = _wfTopPx;
+        var w = _widthPx; var h = _heightPx; var specBot = _specBotPx;
         if (w <= 0 || h <= 0) return;
-        var specH = specBot + ScaleHeight;
+        var wfTop = specBot + ScaleHeight;
 
         // Background.
         dc.DrawRectangle(_bgBrush, null, new Rect(0, 0, w, specBot));
@@ -302,7 +302,7 @@ public sealed class SpectrumWaterfallControl : FrameworkElement
 
         // Waterfall.
         if (_waterfallBmp is not null)
-            dc.DrawImage(_waterfallBmp, new Rect(0, specH, w, h - specH));
+            dc.DrawImage(_waterfallBmp, new Rect(0, wfTop, w, h - wfTop));
 
         // Bandwidth shade + carrier marker.
         if (snap is not null && snap.SpanHz > 0)
@@ -315,16 +315,15 @@ public sealed class SpectrumWaterfallControl : FrameworkElement
                 // The half-pixel offset places the 1 px line on a pixel centre so it renders
                 // sharp; the ticks and grid lines use the same offset.
                 double cx = Math.Round(tunedNorm * w) + 0.5;
-                // This ratio is the bandwidth as a fraction of the span, not pixels; it is
-                // multiplied by w below. ChannelBwHz is scaled by 1000 here, so it is treated as
-                // kHz. For example, 200 with a span of 2 MHz gives 0.1, and at w = 800 the
-                // half-width is 40 px.
-                double bwPx = snap.ChannelBwHz > 0 ? snap.ChannelBwHz * 1000.0 / snap.SpanHz : 0;
-                if (bwPx > 0)
+                // The bandwidth as a fraction of the span; it is multiplied by w below.
+                // ChannelBwKhz is in kHz, hence the 1000. For example, 200 with a span of 2 MHz
+                // gives 0.1, and at w = 800 the half-width is 40 px.
+                double bwFraction = snap.ChannelBwKhz > 0 ? snap.ChannelBwKhz * 1000.0 / snap.SpanHz : 0;
+                if (bwFraction > 0)
                 {
                     // The half-width is never less than 2 px, so a very narrow channel still shows
                     // a visible band.
-                    double bwPxHalf = Math.Max(bwPx * w / 2, 2);
+                    double bwPxHalf = Math.Max(bwFraction * w / 2, 2);
                     double x0 = cx - bwPxHalf, x1 = cx + bwPxHalf;
                     dc.DrawRectangle(_bandFillBrush, null, new Rect(x0, 0, x1 - x0, h));
                     dc.DrawLine(_bandEdgePen, new Point(x0, 0), new Point(x0, h));

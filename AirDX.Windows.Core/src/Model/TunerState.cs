@@ -35,13 +35,13 @@ public sealed record TunerState
     {
         get
         {
-            // This value is in Hz despite the name. For example, -15000 becomes -15.0 kHz.
-            var khz = ChannelOffsetHz;
-            if (khz == 0) return "";
-            var kHzDouble = khz / 1000.0;
+            // For example, -15000 Hz becomes -15.0 kHz.
+            var offsetHz = ChannelOffsetHz;
+            if (offsetHz == 0) return "";
+            var khz = offsetHz / 1000.0;
             // Offsets under 10 kHz keep one optional decimal and larger ones are rounded to whole
             // kHz. So 7500 Hz shows "+7.5" and -15000 Hz shows "-15". The sign is always written.
-            var signed = System.Math.Abs(kHzDouble) < 10 ? $"{kHzDouble:+0.#;-0.#}" : $"{kHzDouble:+0;-0}";
+            var signed = System.Math.Abs(khz) < 10 ? $"{khz:+0.#;-0.#}" : $"{khz:+0;-0}";
             // The channel shown is the snapped grid channel for the current region, in MHz with
             // one decimal.
             var ch = FmChannelGrid.Snap(FrequencyHz, Region) / 1_000_000.0;
