@@ -48,18 +48,18 @@ public sealed class SpectrumWaterfallControl : FrameworkElement
     private double _labelWidth;
 
     // Pens / brushes (frozen in the constructor).
-    private readonly System.Windows.Media.Pen _linePen;
-    private System.Windows.Media.Brush _fillBrush = BuildAmplitudeBrush(0, 1);
-    private readonly System.Windows.Media.Brush _bgBrush;
-    private readonly System.Windows.Media.Brush _bandFillBrush;
-    private readonly System.Windows.Media.Pen _bandEdgePen;
-    private readonly System.Windows.Media.Pen _markerPen;
-    private readonly System.Windows.Media.Pen _markerGlowPen;
-    private readonly System.Windows.Media.Pen _gridPen;
-    private readonly System.Windows.Media.Pen _channelTickPen;
-    private readonly System.Windows.Media.Pen _baselinePen;
-    private readonly System.Windows.Media.Brush _labelBrush;
-    private readonly System.Windows.Media.Brush _scaleBgBrush;
+    private readonly Pen _linePen;
+    private Brush _fillBrush = BuildAmplitudeBrush(0, 1);
+    private readonly Brush _bgBrush;
+    private readonly Brush _bandFillBrush;
+    private readonly Pen _bandEdgePen;
+    private readonly Pen _markerPen;
+    private readonly Pen _markerGlowPen;
+    private readonly Pen _gridPen;
+    private readonly Pen _channelTickPen;
+    private readonly Pen _baselinePen;
+    private readonly Brush _labelBrush;
+    private readonly Brush _scaleBgBrush;
     private static readonly Typeface LabelTypeface = new("Segoe UI");
     private const double ScaleHeight = 18;
     private readonly List<(double x, FormattedText text)> _freqLabels = [];
@@ -73,18 +73,18 @@ public sealed class SpectrumWaterfallControl : FrameworkElement
     public SpectrumWaterfallControl()
     {
         var lineColor = Color.FromRgb(74, 158, 255);
-        _linePen = new System.Windows.Media.Pen(
+        _linePen = new Pen(
             new SolidColorBrush(Color.FromArgb(136, 255, 255, 255)), 1.1)
         { LineJoin = PenLineJoin.Round };
         _bgBrush = new SolidColorBrush(Color.FromRgb(8, 12, 17));
         _scaleBgBrush = new SolidColorBrush(Color.FromRgb(12, 17, 23));
         _bandFillBrush = new SolidColorBrush(Color.FromArgb(36, lineColor.R, lineColor.G, lineColor.B));
-        _bandEdgePen = new System.Windows.Media.Pen(new SolidColorBrush(Color.FromArgb(153, lineColor.R, lineColor.G, lineColor.B)), 1);
-        _markerPen = new System.Windows.Media.Pen(new SolidColorBrush(Color.FromArgb(238, 255, 255, 255)), 1);
-        _markerGlowPen = new System.Windows.Media.Pen(new SolidColorBrush(Color.FromArgb(51, 255, 255, 255)), 4);
-        _gridPen = new System.Windows.Media.Pen(new SolidColorBrush(Color.FromArgb(20, 255, 255, 255)), 1);
-        _channelTickPen = new System.Windows.Media.Pen(new SolidColorBrush(Color.FromArgb(64, 139, 152, 165)), 1);
-        _baselinePen = new System.Windows.Media.Pen(new SolidColorBrush(Color.FromArgb(48, 255, 255, 255)), 1);
+        _bandEdgePen = new Pen(new SolidColorBrush(Color.FromArgb(153, lineColor.R, lineColor.G, lineColor.B)), 1);
+        _markerPen = new Pen(new SolidColorBrush(Color.FromArgb(238, 255, 255, 255)), 1);
+        _markerGlowPen = new Pen(new SolidColorBrush(Color.FromArgb(51, 255, 255, 255)), 4);
+        _gridPen = new Pen(new SolidColorBrush(Color.FromArgb(20, 255, 255, 255)), 1);
+        _channelTickPen = new Pen(new SolidColorBrush(Color.FromArgb(64, 139, 152, 165)), 1);
+        _baselinePen = new Pen(new SolidColorBrush(Color.FromArgb(48, 255, 255, 255)), 1);
         _labelBrush = new SolidColorBrush(Color.FromRgb(139, 152, 165));
         _linePen.Freeze(); _bgBrush.Freeze(); _scaleBgBrush.Freeze(); _bandFillBrush.Freeze();
         _bandEdgePen.Freeze(); _markerPen.Freeze(); _markerGlowPen.Freeze(); _gridPen.Freeze();
@@ -155,8 +155,8 @@ public sealed class SpectrumWaterfallControl : FrameworkElement
                 // Nearest-bin resampling: with 1024 bins and w = 800, x = 400 reads bin 512. The
                 // product stays below count * w, so the index is always in range.
                 int srcIdx = x * count / w;
-                // Only the low byte of each bin is used, giving a 0..255 level for the palette.
-                px[x] = Heat(bins[srcIdx] & 0xFF);
+                // Each bin is a 0..255 level for the palette.
+                px[x] = Heat(bins[srcIdx]);
             }
         }
         _waterfallBmp.WritePixels(new Int32Rect(0, 0, w, rows), px, w * 4, 0);
@@ -177,7 +177,7 @@ public sealed class SpectrumWaterfallControl : FrameworkElement
         if (_smooth.Length != n || s.CenterHz != _smoothCenterHz || s.SpanHz != _smoothSpanHz)
         {
             _smooth = new float[n];
-            for (int i = 0; i < n; i++) _smooth[i] = bins[i] & 0xFF;
+            for (int i = 0; i < n; i++) _smooth[i] = bins[i];
             _smoothCenterHz = s.CenterHz;
             _smoothSpanHz = s.SpanHz;
             _refInit = false;
@@ -188,7 +188,7 @@ public sealed class SpectrumWaterfallControl : FrameworkElement
             int s0 = Math.Max(0, i - SmoothWindow);
             int e = Math.Min(n - 1, i + SmoothWindow);
             float sum = 0;
-            for (int j = s0; j <= e; j++) sum += bins[j] & 0xFF;
+            for (int j = s0; j <= e; j++) sum += bins[j];
             float avg = sum / (e - s0 + 1);
             // Exponential blend between frames: each frame moves 35% of the way toward the new
             // 5-point average. From 100 with a new average of 200, the value becomes 135.

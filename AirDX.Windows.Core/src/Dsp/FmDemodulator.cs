@@ -140,8 +140,8 @@ public sealed class FmDemodulator
                     {
                         // Unsigned 8-bit samples are offset-binary; subtracting 128 centres them
                         // to -1..1.
-                        _bufI[i] = ((raw[2 * i] & 0xFF) - 128) / 128f;
-                        _bufQ[i] = ((raw[(2 * i) + 1] & 0xFF) - 128) / 128f;
+                        _bufI[i] = (raw[2 * i] - 128) / 128f;
+                        _bufQ[i] = (raw[(2 * i) + 1] - 128) / 128f;
                     }
                     break;
                 }
@@ -151,8 +151,8 @@ public sealed class FmDemodulator
                     {
                         var idx = 4 * i;
                         // Little-endian 16-bit pair per component, four bytes per IQ sample.
-                        var ii = (short)((raw[idx] & 0xFF) | (raw[idx + 1] << 8));
-                        var qq = (short)((raw[idx + 2] & 0xFF) | (raw[idx + 3] << 8));
+                        var ii = (short)(raw[idx] | (raw[idx + 1] << 8));
+                        var qq = (short)(raw[idx + 2] | (raw[idx + 3] << 8));
                         _bufI[i] = ii / 32768f;
                         _bufQ[i] = qq / 32768f;
                     }
