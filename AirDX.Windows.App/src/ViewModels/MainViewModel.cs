@@ -159,7 +159,7 @@ public sealed partial class MainViewModel : ObservableObject
         RdsPiHex = s.RdsPi != 0 ? $"PI {s.RdsPi:X4}" : "";
         // PTY codes are limited to 0..31 before indexing the label table; any other value shows
         // nothing.
-        RdsPty = s.RdsPty is >= 0 and < 32 ? RdsDecoder.PtyLabels[s.RdsPty] : "";
+        RdsPty = s.RdsPty >= 0 && s.RdsPty < RdsDecoder.PtyLabels.Length ? RdsDecoder.PtyLabels[s.RdsPty] : "";
         RdsRt = s.RdsRt;
 
         AudioEnabled = s.AudioEnabled;
@@ -319,7 +319,7 @@ public sealed partial class MainViewModel : ObservableObject
     [ObservableProperty] private bool _rdsVisible;
     [ObservableProperty] private bool _audioEnabled;
 
-    // ── Tuner (RX_CHAIN_CONTROL) ──────────────────────────────
+    // ── Tuner ─────────────────────────────────────────────────
 
     [ObservableProperty] private int _channelBandwidthKhz = 200;
 
