@@ -20,19 +20,19 @@ public sealed class SpectrumWaterfallControl : FrameworkElement
     private bool _verticalScroll;
     private const double TouchSlop = 8;
 
-    // Кэшированный back-buffer и WriteableBitmap водопада.
+    // Cached back-buffer and WriteableBitmap of the waterfall.
     private WriteableBitmap? _waterfallBmp;
     private int[] _waterfallPixels = [];
     private int _wfRows;
 
-    // Smoothing: 5-точечное скользящее среднее + сглаживание между кадрами (alpha=0.35).
+    // Smoothing: 5-point moving average + smoothing between frames (alpha=0.35).
     private float[] _smooth = [];
     private long _smoothCenterHz;
     private long _smoothSpanHz;
     private const float SmoothAlpha = 0.35f;
     private const int SmoothWindow = 2;
 
-    // Адаптивные референсы для масштабирования спектра (0.5 attack / 0.02 decay).
+    // Adaptive references for scaling the spectrum (0.5 attack / 0.02 decay).
     private float _refMax = 255;
     private float _refMin;
     private bool _refInit;
@@ -91,7 +91,7 @@ public sealed class SpectrumWaterfallControl : FrameworkElement
         _channelTickPen.Freeze(); _baselinePen.Freeze(); _labelBrush.Freeze();
     }
 
-    // Градиентная заливка амплитуды по Y.
+    // Gradient fill of the amplitude along Y.
     private static Brush BuildAmplitudeBrush(double top, double bottom)
     {
         var brush = new LinearGradientBrush { MappingMode = BrushMappingMode.Absolute, StartPoint = new Point(0, top), EndPoint = new Point(0, bottom) };
@@ -165,7 +165,7 @@ public sealed class SpectrumWaterfallControl : FrameworkElement
         InvalidateVisual();
     }
 
-    // 5-точечный box blur + per-frame smoothing.
+    // 5-point box blur + per-frame smoothing.
     private void UpdateSmoothed(SpectrumRenderSnapshot s)
     {
         var bins = s.Bins;
@@ -233,7 +233,7 @@ public sealed class SpectrumWaterfallControl : FrameworkElement
             dc.DrawLine(_gridPen, new Point(0, gy), new Point(w, gy));
         }
 
-        // Amplitude line + fill (top 5%..97% fill, ширина 1.1px).
+        // Amplitude line + fill (top 5%..97% fill, 1.1px wide).
         if (snap is not null && _smooth.Length > 0)
         {
             var s = _smooth;

@@ -44,7 +44,7 @@ public sealed class AppSettingsStore
         }
         catch
         {
-            // настройки необязательны
+            // configurações são opcionais
         }
     }
 }

@@ -3,8 +3,8 @@ using NAudio.Wave;
 namespace AirDX.Windows.Core.Radio;
 
 /// <summary>
-/// Воспроизведение звука через WASAPI (shared mode).
-/// Получает PCM 16-bit mono через Write.
+/// Reprodução de áudio pelo WASAPI (modo compartilhado).
+/// Recebe PCM 16-bit mono por Write.
 /// </summary>
 public sealed class AudioPlayer : IDisposable
 {

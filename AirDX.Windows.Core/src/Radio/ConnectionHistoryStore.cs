@@ -38,8 +38,8 @@ public sealed class ConnectionHistoryStore
     }
 
     /// <summary>
-    /// Записывает подключение: дубликат (host:port без учёта регистра → одна запись),
-    /// новая запись в начало списка, порядок от последнего к первому, не более 10.
+    /// Registra a conexão: duplicata (host:port sem diferenciar maiúsculas → uma entrada),
+    /// entrada nova no início da lista, da mais recente para a mais antiga, no máximo 10.
     /// </summary>
     public void Record(string host, int port)
     {
@@ -62,7 +62,7 @@ public sealed class ConnectionHistoryStore
         }
         catch
         {
-            // история необязательна
+            // histórico é opcional
         }
     }
 }
